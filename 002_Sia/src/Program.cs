@@ -66,9 +66,9 @@ namespace Sia
         String debug = System.Environment.GetEnvironmentVariable ("DEBUG");
         if (debug != null && debug == "true")
         {
-          Debug.Listeners.Add (new TextWriterTraceListener (System.Console.Out));
+          Trace.Listeners.Add (new TextWriterTraceListener (System.Console.Out));
         }
-        app = new Application (Eto.Platforms.Gtk3);
+        app = new Application (Eto.Platforms.Gtk);
       }
       else
       {
