@@ -122,6 +122,10 @@ namespace Eto.GtkSharp
 				return "";
 			if (name == "CommonModifier")
 				return Keys.Control;
+			if (name == "RecurseToChildren")
+				return true;
+			if (name == "VisualControls")
+				return (Widget as Eto.Forms.Container)?.Controls ?? Enumerable.Empty<Control>();
 			return Default(type);
 		}
 
