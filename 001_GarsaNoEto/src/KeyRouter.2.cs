@@ -195,7 +195,7 @@ namespace GarsaNo.Eto
 		{
 			KeyActionsList actions;
 			if (Sequences.TryGetValue(seq, out actions))
-				return new KeyActionsIo(this, actions);
+				return new KeyActionsIo(this, actions, seq);
 			return new KeyActionsIo(this, new KeyActionsList(), seq);
 		}
 
