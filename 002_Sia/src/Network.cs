@@ -275,6 +275,7 @@ namespace Sia
                             throw new Exception($"Expected int as CHILD_INDEX");
                         }
                         childIndex = (int)(long)jsonReader.Value;
+                        JsonUtil.ReadToken(jsonReader, JsonToken.EndArray);
                     }
                     else
                     {
@@ -293,7 +294,6 @@ namespace Sia
                     {
                         child.LoadParentLink(triple, childIndex.Value);
                     }
-                    JsonUtil.ReadToken(jsonReader, JsonToken.EndArray);
                 }
                 JsonUtil.ReadToken(jsonReader, JsonToken.EndObject);
 
