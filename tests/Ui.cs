@@ -1,8 +1,11 @@
 using System;
+using System.Collections.Generic;
+using System.Linq;
 using Eto;
 using Eto.Drawing;
 using Eto.Forms;
 using Xunit;
+using Platform = Eto.GtkSharp.Platform;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
 
@@ -23,6 +26,39 @@ namespace Tests
 
 		public static void Start()
 		{
+			Platform.Person = null;
+		}
+
+		/// <summary>
+		/// What the person was asked since the last Answer: dialogs, menus and message texts.
+		/// </summary>
+		public static List<object> Asked = new List<object>();
+
+		/// <summary>
+		/// The person answers each dialog, menu or message box with the next of these, in turn.
+		/// </summary>
+		public static void Answer(params Func<object, DialogResult>[] answers)
+		{
+			var queue = new Queue<Func<object, DialogResult>>(answers);
+			Asked.Clear();
+			Platform.Person = asked =>
+			{
+				Asked.Add(asked);
+				return queue.Dequeue()(asked);
+			};
+		}
+
+		public static Func<object, DialogResult> Reply(DialogResult result) => asked => result;
+
+		public static Func<object, DialogResult> PickFile(string fileName) => asked =>
+		{
+			((FileDialog)asked).FileName = fileName;
+			return DialogResult.Ok;
+		};
+
+		public static void Press(Container dialog, string buttonText)
+		{
+			dialog.Children.OfType<Button>().Single(button => button.Text == buttonText).PerformClick();
 		}
 
 		static Control.ICallback Callback(Control control) => (Control.ICallback)((ICallbackSource)control).Callback;

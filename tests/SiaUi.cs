@@ -1,0 +1,80 @@
+using System.Collections.Generic;
+using System.Globalization;
+using System.Linq;
+using Eto;
+using Eto.Drawing;
+using Eto.Forms;
+using Sia;
+using Platform = Eto.GtkSharp.Platform;
+
+namespace Tests
+{
+	/// <summary>
+	/// Sia's window as Program.Main makes it, and what a person sees and does on its canvas.
+	/// </summary>
+	static class SiaUi
+	{
+		public static MainForm Form(string fileName = "")
+		{
+			Ui.Start();
+			Config.ShowHidden = false;
+			Config.Find = new Config.FindInfo();
+			Config.PrintSettings = new PrintSettings();
+			var form = new MainForm(fileName);
+			Application.Instance.MainForm = form;
+			return form;
+		}
+
+		public static Drawable Canvas(this MainForm form) => (Drawable)form.Content;
+
+		/// <summary>
+		/// Paints the canvas and returns what it drew, each "TEXT" at X,Y.
+		/// </summary>
+		public static List<string> Paint(this MainForm form)
+		{
+			var canvas = form.Canvas();
+			Platform.Drawn.Clear();
+			((Drawable.ICallback)((ICallbackSource)canvas).Callback).OnPaint(canvas, new PaintEventArgs(new Graphics(new Bitmap(canvas.Size, PixelFormat.Format32bppRgba)), new RectangleF(canvas.Size)));
+			return Platform.Drawn.ToList();
+		}
+
+		public static List<string> Texts(this MainForm form) => form.Paint().Select(drawn => drawn.Substring(1, drawn.LastIndexOf("\" at ") - 1)).ToList();
+
+		public static PointF Where(this MainForm form, string text)
+		{
+			var drawn = form.Paint().First(d => d.StartsWith("\"" + text + "\" at "));
+			var xy = drawn.Substring(drawn.LastIndexOf(" at ") + 4).Split(',');
+			return new PointF(float.Parse(xy[0], CultureInfo.InvariantCulture), float.Parse(xy[1], CultureInfo.InvariantCulture));
+		}
+
+		/// <summary>
+		/// Moves the pointer onto the node or label showing this text, which selects it.
+		/// </summary>
+		public static PointF Hover(this MainForm form, string text)
+		{
+			var where = form.Where(text) + new PointF(2, 2);
+			Ui.Move(form.Canvas(), where.X, where.Y);
+			return where;
+		}
+
+		public static void Key(this MainForm form, Keys keys) => Ui.Key(form.Canvas(), keys);
+
+		public static MenuItem Item(this MainForm form, string menu, string item)
+		{
+			var submenu = (ButtonMenuItem)form.Menu.Items.Single(i => i.Text == menu);
+			return submenu.Items.First(i => i.Text.StartsWith(item));
+		}
+
+		public static void Click(this MainForm form, string menu, string item) => form.Item(menu, item).PerformClick();
+
+		/// <summary>
+		/// Pastes the text as a new child of the node showing nodeText.
+		/// </summary>
+		public static void Paste(this MainForm form, string nodeText, string text)
+		{
+			new Clipboard().Text = text;
+			form.Hover(nodeText);
+			form.Key(Keys.Control | Keys.V);
+		}
+	}
+}
