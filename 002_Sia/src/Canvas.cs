@@ -372,6 +372,7 @@ namespace Sia
 		{
 			SaveState("Garbage Collect");
 			Network.GarbageCollect();
+			Layout();
 		}
 
 		#region Find

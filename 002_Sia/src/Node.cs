@@ -216,7 +216,7 @@ namespace Sia
     /// </summary>
     public Boolean ForEachChild(Func<Triple, bool> f)
     {
-      foreach (Triple triple in Children) {
+      foreach (Triple triple in Children.ToList ()) {
         if (!f(triple)) {
           return false;
         }
@@ -232,7 +232,7 @@ namespace Sia
 
     public Boolean ForEachParent(Func<Triple, bool> f)
     {
-      foreach (Triple triple in Parents) {
+      foreach (Triple triple in Parents.ToList ()) {
         if (!f(triple)) {
           return false;
         }
