@@ -1411,7 +1411,7 @@ namespace Sia
 		/// </summary>
 		public void SaveState(string name)
 		{
-			if (UndoStatesPos != -1 && UndoStatesPos != UndoStates.Count - 1)
+			if (UndoStatesPos != UndoStates.Count - 1)
 			{
 				UndoStates.RemoveRange(UndoStatesPos + 1, UndoStates.Count - UndoStatesPos - 1);
 			}
