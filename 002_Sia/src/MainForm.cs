@@ -253,7 +253,7 @@ namespace Sia
                 MenuText = "&Back",
                 ToolTip = "Back",
                 Image = Eto.Drawing.Bitmap.FromResource("Sia.Icons.Previous_" + sizedir + ".png"),
-                Enabled = !Canvas.CanGoBack,
+                Enabled = Canvas.CanGoBack,
                 Shortcut = Keys.Backspace
             };
             back.Executed += (object sender, EventArgs e) =>
@@ -266,7 +266,7 @@ namespace Sia
                 MenuText = "&Forward",
                 ToolTip = "Forward",
                 Image = Eto.Drawing.Bitmap.FromResource("Sia.Icons.Next_" + sizedir + ".png"),
-                Enabled = !Canvas.CanGoForward,
+                Enabled = Canvas.CanGoForward,
                 Shortcut = Keys.Shift | Keys.Backspace
             };
             forward.Executed += (object sender, EventArgs e) =>
