@@ -361,6 +361,8 @@ namespace Sia
             // Command states are refreshed on every canvas tick, so the values set when the
             // commands were created hold only until the first tick. The undo and redo labels carry
             // the name of the pending step, for example "&Undo " plus Canvas.UndoName.
+            var undoItem = new ButtonMenuItem(undo);
+            var redoItem = new ButtonMenuItem(redo);
             Canvas.Tick += () =>
             {
                 back.Enabled = Canvas.CanGoBack;
@@ -368,10 +370,12 @@ namespace Sia
 
                 undo.Enabled = Canvas.CanUndo;
                 undo.MenuText = "&Undo " + Canvas.UndoName;
+                undoItem.Text = undo.MenuText;
                 undo.ToolTip = "Undo " + Canvas.UndoName;
 
                 redo.Enabled = Canvas.CanRedo;
                 redo.MenuText = "&Redo " + Canvas.RedoName;
+                redoItem.Text = redo.MenuText;
                 redo.ToolTip = "Redo " + Canvas.RedoName;
                 
                 // Find Next and Find Previous stay enabled only while there is search text to
@@ -389,7 +393,7 @@ namespace Sia
                     // Edit submenu
                     new ButtonMenuItem { Text = "&Edit",  Items =
                     {
-                        undo, redo,
+                        undoItem, redoItem,
                         new SeparatorMenuItem(), find, findNext, findPrevious,
                         new SeparatorMenuItem(), gc
                     }},
