@@ -1,6 +1,7 @@
 using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
+using System.Reflection;
 using Eto;
 using Eto.Drawing;
 using Eto.Forms;
@@ -26,6 +27,42 @@ namespace Tests
 		}
 
 		public static Drawable Canvas(this MainForm form) => (Drawable)form.Content;
+
+		public static Network Network(this MainForm form) => (Network)form.Canvas().GetType().GetProperty("Network").GetValue(form.Canvas());
+
+		/// <summary>
+		/// The canvas's views of its last layout, for what the stand-in does not record: colours,
+		/// fonts and stubs.
+		/// </summary>
+		public static List<object> Views(this MainForm form) => ((System.Collections.IEnumerable)form.Canvas().GetType().GetField("ViewInfos", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(form.Canvas())).Cast<object>().ToList();
+
+		public static T Field<T>(this object view, string name) => (T)view.GetType().GetField(name).GetValue(view);
+
+		public static object View(this MainForm form, string text) => form.Views().First(view => view.Field<string>("WrappedContent") == text);
+
+		/// <summary>
+		/// A network of "PARENT|LABEL|CHILD" links, each node made on its first mention.
+		/// </summary>
+		public static Network Links(params string[] links)
+		{
+			var network = new Network();
+			foreach (var link in links)
+			{
+				var parts = link.Split('|');
+				network.GetNode(parts[0]).AddChild(network.GetNode(parts[1]), network.GetNode(parts[2]));
+			}
+			return network;
+		}
+
+		/// <summary>
+		/// The window on this network, saved to a file of its own.
+		/// </summary>
+		public static MainForm Form(Network network)
+		{
+			var file = System.IO.Path.Combine(System.IO.Directory.CreateTempSubdirectory().FullName, "doc.sia");
+			network.SaveAs(file);
+			return Form(file);
+		}
 
 		/// <summary>
 		/// Paints the canvas and returns what it drew, each "TEXT" at X,Y.
