@@ -655,8 +655,8 @@ namespace Sia
 							&& location.Y < vi.Next.Pos.Y + vi.Next.Size.Height * TopPorition
 							)
 						{
-							var pos = DragVi.Back.Node.GetChildIndex(DragVi.Triple);
-							var newPos = DragVi.Back.Node.GetChildIndex(vi.Triple) + 1;
+							var pos = DragVi.TheSide == ViewInfo.Side.Descendant ? DragVi.Back.Node.GetChildIndex(DragVi.Triple) : DragVi.Back.Node.GetParentIndex(DragVi.Triple);
+							var newPos = (DragVi.TheSide == ViewInfo.Side.Descendant ? DragVi.Back.Node.GetChildIndex(vi.Triple) : DragVi.Back.Node.GetParentIndex(vi.Triple)) + 1;
 							if (DragVi.TheSide == ViewInfo.Side.Descendant)
 							{
 								SaveState("Change Child Order");
@@ -689,7 +689,7 @@ namespace Sia
 							&& location.X - DragOffset.X > x
 							)
 						{
-							var pos = DragVi.Back.Node.GetChildIndex(DragVi.Triple);
+							var pos = DragVi.TheSide == ViewInfo.Side.Descendant ? DragVi.Back.Node.GetChildIndex(DragVi.Triple) : DragVi.Back.Node.GetParentIndex(DragVi.Triple);
 
 							bool moveToTop;
 
