@@ -1035,7 +1035,7 @@ namespace Sia
 				var thePos = viewInfo.Triple.Parent.GetChildIndex(viewInfo.Triple);
 				var thePos1 = viewInfo.Triple.Child.GetParentIndex(viewInfo.Triple);
 				Node with;
-				if (!nodeDialog.TryGetWith(out with))
+				if (!nodeDialog.TryGetWith(out with) || with == null)
 				{
 					with = Network.NewNode(nodeDialog.GetWithText());
 				}
@@ -1109,7 +1109,7 @@ namespace Sia
 
 			SaveState("New Node");
 			Node with;
-			if (!nodeDialog.TryGetWith(out with))
+			if (!nodeDialog.TryGetWith(out with) || with == null)
 			{
 				with = Network.NewNode(nodeDialog.GetWithText());
 			}
