@@ -96,6 +96,48 @@ namespace Tests
 
 		public static void Key(this MainForm form, Keys keys) => Ui.Key(form.Canvas(), keys);
 
+		public static void RightClick(this MainForm form, PointF where) => Ui.Click(form.Canvas(), where.X, where.Y, MouseButtons.Alternate);
+
+		/// <summary>
+		/// A point on the line from a descendant back to the view it hangs from: at proportion 0
+		/// the descendant's end, at 1 the other.
+		/// </summary>
+		public static PointF Line(this MainForm form, string text, float proportion = 0.5f)
+		{
+			var view = form.View(text);
+			var back = view.Field<object>("Back");
+			var from = (PointF)view.GetType().GetProperty("LineToParentPos").GetValue(view);
+			var to = (PointF)back.GetType().GetProperty("LineToChildPos").GetValue(back);
+			return from + (to - from) * proportion;
+		}
+
+		/// <summary>
+		/// Presses the left button at from, pulls it right past the drag threshold, moves to to and
+		/// releases.
+		/// </summary>
+		public static void Drag(this MainForm form, PointF from, PointF to, Keys modifiers = Keys.None)
+		{
+			var canvas = form.Canvas();
+			Ui.Down(canvas, from.X, from.Y, MouseButtons.Primary, modifiers);
+			Ui.Move(canvas, from.X + 2.5f, from.Y, MouseButtons.Primary, modifiers);
+			Ui.Move(canvas, to.X, to.Y, MouseButtons.Primary, modifiers);
+			Ui.Up(canvas, to.X, to.Y, MouseButtons.Primary, modifiers);
+		}
+
+		/// <summary>
+		/// The texts of a node's links, in order: "LABEL>CHILD".
+		/// </summary>
+		public static string Children(this MainForm form, string text)
+		{
+			var links = new List<string>();
+			form.Network().GetNodes().First(node => node.Content == text).ForEachChild(triple =>
+			{
+				links.Add(triple.With.Content + ">" + triple.Child.Content);
+				return true;
+			});
+			return string.Join(" ", links);
+		}
+
 		public static MenuItem Item(this MainForm form, string menu, string item)
 		{
 			var submenu = (ButtonMenuItem)form.Menu.Items.Single(i => i.Text == menu);

@@ -56,6 +56,31 @@ namespace Tests
 			return DialogResult.Ok;
 		};
 
+		/// <summary>
+		/// Clicks the item of a context menu found by the texts along its path.
+		/// </summary>
+		public static Func<object, DialogResult> Choose(params string[] path) => asked =>
+		{
+			IEnumerable<MenuItem> items = ((ContextMenu)asked).Items;
+			MenuItem item = null;
+			foreach (var text in path)
+			{
+				item = items.First(i => i.Text == text);
+				items = (item as ButtonMenuItem)?.Items;
+			}
+			item.PerformClick();
+			return DialogResult.Ok;
+		};
+
+		/// <summary>
+		/// Types the text into a text box, as a person replacing what it held.
+		/// </summary>
+		public static void Type(TextBox box, string text)
+		{
+			((TextBox.ICallback)((ICallbackSource)box).Callback).OnTextChanging(box, new TextChangingEventArgs(text, new Range<int>(0, box.Text.Length - 1), true));
+			box.Text = text;
+		}
+
 		public static void Press(Container dialog, string buttonText)
 		{
 			dialog.Children.OfType<Button>().Single(button => button.Text == buttonText).PerformClick();
