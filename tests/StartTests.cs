@@ -30,7 +30,7 @@ namespace Tests
 		[Fact]
 		public void StartsOnTheHomeNodeOfASavedFile()
 		{
-			var file = Path.Combine(Path.GetTempPath(), "doc.sia");
+			var file = Path.Combine(Directory.CreateTempSubdirectory().FullName, "doc.sia");
 			Program.GenerateTestNetwork().SaveAs(file);
 			var output = Start(file);
 			Assert.StartsWith("window \"doc.sia - Sia\" 800x450\n\"home\" at 180.8,215.4\n", output);
@@ -60,17 +60,7 @@ namespace Tests
 		[Fact]
 		public void TestFileIORoundTripsTheTestNetwork()
 		{
-			var folder = Directory.CreateTempSubdirectory().FullName;
-			var current = Environment.CurrentDirectory;
-			Environment.CurrentDirectory = folder;
-			try
-			{
-				Program.TestFileIO();
-			}
-			finally
-			{
-				Environment.CurrentDirectory = current;
-			}
+			var folder = Ui.InNewFolder(Program.TestFileIO);
 			Assert.Equal(File.ReadAllText(Path.Combine(folder, "test.sia")), File.ReadAllText(Path.Combine(folder, "test2.sia")));
 		}
 	}

@@ -81,6 +81,25 @@ namespace Tests
 			box.Text = text;
 		}
 
+		/// <summary>
+		/// Runs the action in a new temporary folder as the current directory; returns the folder.
+		/// </summary>
+		public static string InNewFolder(Action action)
+		{
+			var folder = System.IO.Directory.CreateTempSubdirectory().FullName;
+			var current = Environment.CurrentDirectory;
+			Environment.CurrentDirectory = folder;
+			try
+			{
+				action();
+			}
+			finally
+			{
+				Environment.CurrentDirectory = current;
+			}
+			return folder;
+		}
+
 		public static void Press(Container dialog, string buttonText)
 		{
 			dialog.Children.OfType<Button>().Single(button => button.Text == buttonText).PerformClick();
