@@ -278,7 +278,7 @@ namespace Tests
 					Assert.Equal(new[] { "\nSia", "\nv2.0\n© 2001–2016\nAlex Carter\n" }, about.Children.OfType<Label>().Select(label => label.Text));
 					Ui.Press(about, "Legal...");
 					var link = about.Children.OfType<LinkButton>().Single();
-					((LinkButton.ICallback)((Eto.ICallbackSource)link).Callback).OnClick(link, EventArgs.Empty);
+					Ui.Callback<LinkButton.ICallback>(link).OnClick(link, EventArgs.Empty);
 					Ui.Press(about, "Ok");
 					return DialogResult.Ok;
 				}, Ui.Reply(DialogResult.Ok));

@@ -77,8 +77,7 @@ namespace Tests
 			Key(Keys.Down);
 			Box.ReadOnly = false;
 			Assert.Equal(-1, Box.SelectedIndex);
-			var callback = (TextBox.ICallback)((ICallbackSource)Text).Callback;
-			callback.OnTextChanging(Text, new TextChangingEventArgs("z", new Range<int>(0, -1), true));
+			Ui.Callback<TextBox.ICallback>(Text).OnTextChanging(Text, new TextChangingEventArgs("z", new Range<int>(0, -1), true));
 			Key(Keys.Z, 'z');
 			Assert.Null(Box.SelectedValue);
 			Key(Keys.Down);
@@ -91,9 +90,8 @@ namespace Tests
 			var button = Box.Children.OfType<ImageView>().Single();
 			Ui.Click(button, 1, 1);
 			Assert.True(DropDown.Visible);
-			Platform.Drawn.Clear();
-			((Drawable.ICallback)((ICallbackSource)ListContent).Callback).OnPaint(ListContent, new PaintEventArgs(new Graphics(new Bitmap(100, 300, PixelFormat.Format32bppRgba)), new RectangleF(0, 0, 100, 300)));
-			Assert.Equal("\"alpha\" at 0,0", Platform.Drawn[0]);
+			ListContent.Size = new Size(100, 300);
+			Assert.Equal("\"alpha\" at 0,0", Ui.Paint(ListContent)[0]);
 			Ui.Click(button, 1, 1);
 			Assert.False(DropDown.Visible);
 
@@ -114,9 +112,9 @@ namespace Tests
 			var border = Box.Children.OfType<Drawable>().Single();
 			var color = border.GetType().GetField("BorderColor");
 			Assert.Equal(Colors.Black, color.GetValue(border));
-			((Control.ICallback)((ICallbackSource)Text).Callback).OnGotFocus(Text, EventArgs.Empty);
+			Ui.Callback<Control.ICallback>(Text).OnGotFocus(Text, EventArgs.Empty);
 			Assert.Equal(SystemColors.Highlight, color.GetValue(border));
-			((Control.ICallback)((ICallbackSource)Text).Callback).OnLostFocus(Text, EventArgs.Empty);
+			Ui.Callback<Control.ICallback>(Text).OnLostFocus(Text, EventArgs.Empty);
 			Assert.Equal(SystemColors.DisabledText, color.GetValue(border));
 		}
 	}

@@ -57,7 +57,7 @@ namespace Tests
 			Ui.Up(Control, 1, 1);
 			Ui.Click(Control, 1, 1, MouseButtons.Middle);
 			Ui.Click(Control, 1, 1, MouseButtons.Alternate);
-			var callback = (Control.ICallback)((ICallbackSource)Control).Callback;
+			var callback = Ui.Callback<Control.ICallback>(Control);
 			callback.OnMouseDoubleClick(Control, new MouseEventArgs(MouseButtons.Primary, Keys.None, new Eto.Drawing.PointF(1, 1)));
 			callback.OnMouseWheel(Control, new MouseEventArgs(MouseButtons.None, Keys.None, new Eto.Drawing.PointF(1, 1)));
 			Ui.Click(Control, 1, 1, MouseButtons.Primary, Keys.Control);
@@ -97,7 +97,7 @@ namespace Tests
 		{
 			BindDrag(Router, "");
 			Router.ClickUp += Add("clickup");
-			var callback = (Control.ICallback)((ICallbackSource)Control).Callback;
+			var callback = Ui.Callback<Control.ICallback>(Control);
 
 			StartDrag();
 			Ui.Key(Control, Keys.Escape);

@@ -67,13 +67,7 @@ namespace Tests
 		/// <summary>
 		/// Paints the canvas and returns what it drew, each "TEXT" at X,Y.
 		/// </summary>
-		public static List<string> Paint(this MainForm form)
-		{
-			var canvas = form.Canvas();
-			Platform.Drawn.Clear();
-			((Drawable.ICallback)((ICallbackSource)canvas).Callback).OnPaint(canvas, new PaintEventArgs(new Graphics(new Bitmap(canvas.Size, PixelFormat.Format32bppRgba)), new RectangleF(canvas.Size)));
-			return Platform.Drawn.ToList();
-		}
+		public static List<string> Paint(this MainForm form) => Ui.Paint(form.Canvas());
 
 		public static List<string> Texts(this MainForm form) => form.Paint().Select(drawn => drawn.Substring(1, drawn.LastIndexOf("\" at ") - 1)).ToList();
 

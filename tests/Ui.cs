@@ -77,7 +77,7 @@ namespace Tests
 		/// </summary>
 		public static void Type(TextBox box, string text)
 		{
-			((TextBox.ICallback)((ICallbackSource)box).Callback).OnTextChanging(box, new TextChangingEventArgs(text, new Range<int>(0, box.Text.Length - 1), true));
+			Callback<TextBox.ICallback>(box).OnTextChanging(box, new TextChangingEventArgs(text, new Range<int>(0, box.Text.Length - 1), true));
 			box.Text = text;
 		}
 
@@ -105,7 +105,22 @@ namespace Tests
 			dialog.Children.OfType<Button>().Single(button => button.Text == buttonText).PerformClick();
 		}
 
-		static Control.ICallback Callback(Control control) => (Control.ICallback)((ICallbackSource)control).Callback;
+		/// <summary>
+		/// The widget's callback, through which a toolkit raises its events.
+		/// </summary>
+		public static T Callback<T>(Widget widget) => (T)((ICallbackSource)widget).Callback;
+
+		static Control.ICallback Callback(Control control) => Callback<Control.ICallback>(control);
+
+		/// <summary>
+		/// Paints the drawable at its size and returns what it drew, each "TEXT" at X,Y.
+		/// </summary>
+		public static List<string> Paint(Drawable drawable)
+		{
+			Platform.Drawn.Clear();
+			Callback<Drawable.ICallback>(drawable).OnPaint(drawable, new PaintEventArgs(new Graphics(new Bitmap(drawable.Size, PixelFormat.Format32bppRgba)), new RectangleF(drawable.Size)));
+			return Platform.Drawn.ToList();
+		}
 
 		public static KeyEventArgs Key(Control control, Keys keyData, char? keyChar = null)
 		{
