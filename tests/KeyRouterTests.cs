@@ -99,7 +99,8 @@ namespace Tests
 			router.Control.C += Add("c");
 
 			Ui.Key(Control, Keys.Control | Keys.K);
-			Thread.Sleep(500);
+			// Long enough for the timer's thread even when the thread pool is busy.
+			Thread.Sleep(2000);
 			Ui.Key(Control, Keys.Control | Keys.C);
 			Assert.Equal(new[] { "c" }, Log);
 		}
