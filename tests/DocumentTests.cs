@@ -116,9 +116,10 @@ namespace Tests
 		}
 
 		[Fact]
-		public void SaveWritesThePageThroughATmpFileAndSaveAsRetitles()
+		public void SaveWritesThePageThroughATmpFileAndSaveAsRetitles() => Ui.InNewFolder(() =>
 		{
-			var file = SaveTestNetwork("doc.sia");
+			const string file = "doc.sia";
+			Program.GenerateTestNetwork().SaveAs(file);
 			var form = SiaUi.Form(file);
 			form.Paste("home", "pasted");
 			form.Click("&File", "&Save");
@@ -136,13 +137,13 @@ namespace Tests
 			var other = PathOf("other.sia");
 			Ui.Answer(dialog =>
 			{
-				Assert.Equal(new Uri(Folder), ((SaveFileDialog)dialog).Directory);
+				Assert.Equal(new Uri(Environment.CurrentDirectory), ((SaveFileDialog)dialog).Directory);
 				return Ui.PickFile(other)(dialog);
 			});
 			form.Click("&File", "Save &As");
 			Assert.Equal("other.sia - Sia", form.Title);
 			Assert.Contains("lost", File.ReadAllText(other));
-		}
+		});
 
 		[Fact]
 		public void SaveOfAnUnnamedDocumentAsksForAName()
@@ -213,7 +214,10 @@ namespace Tests
 		[Fact]
 		public void TheSavedPageListsEveryNodeWithItsLinks()
 		{
-			var page = File.ReadAllText(SaveTestNetwork("page.sia"));
+			var network = Program.GenerateTestNetwork();
+			network.NewNode("say \"hi\"");
+			network.SaveAs(PathOf("page.sia"));
+			var page = File.ReadAllText(PathOf("page.sia"));
 			var script = page.Substring(page.IndexOf("<script>") + 8, page.IndexOf("</script>") - page.IndexOf("<script>") - 8);
 			File.WriteAllText(PathOf("page.js"), "var document = { writeln: function (line) { console.log(line) } }\n" + script);
 			var node = Process.Start(new ProcessStartInfo("node", PathOf("page.js")) { RedirectStandardOutput = true });
@@ -226,6 +230,7 @@ namespace Tests
 				"<li><a name=2></a>", "<ul>", "</ul>", "</li>",
 				"<li><a name=3>is</a>", "<ul>", "</ul>", "</li>",
 				"<li><a name=4>good</a>", "<ul>", "</ul>", "</li>",
+				"<li><a name=5>say &quot;hi&quot;</a>", "<ul>", "</ul>", "</li>",
 				"</ul>", ""), output);
 		}
 

@@ -180,7 +180,7 @@ namespace Sia
                         dialog.FileName = Canvas.Network.Filename;
                         // Uri needs an absolute path, so the directory of a relative filename is
                         // made absolute first.
-                        dialog.Directory = new Uri(Path.GetFullPath(Path.GetDirectoryName(Canvas.Network.Filename)));
+                        dialog.Directory = new Uri(Path.GetDirectoryName(Path.GetFullPath(Canvas.Network.Filename)));
                     }
                     dialog.Filters.Add("Sia Documents|.sia");
                     if(dialog.ShowDialog(this) == DialogResult.Cancel)

@@ -656,7 +656,7 @@ var data = ");
                     // swapped in by the Replace at its end.
                     sw.Write(@"
 function escape(str) {
-    return str.replace(/&/g, '&amp;').replace(/>/g, '&gt;').replace(/</g, '&lt;').replace(/<QUOTE>/g, '&quote;')
+    return str.replace(/&/g, '&amp;').replace(/>/g, '&gt;').replace(/</g, '&lt;').replace(/<QUOTE>/g, '&quot;')
 }
 
 var nodes = {}
