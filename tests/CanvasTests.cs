@@ -187,13 +187,17 @@ namespace Tests
 		public void GarbageCollectRemovesWhatRootDoesNotReachAndUndoBringsItBack()
 		{
 			var form = SiaUi.Form(SiaUi.Links("root||home", "orphan||home", "orphan|weird|home", "root|is|kind"));
-			Assert.Contains("orphan", form.Texts());
+			var orphan = form.Where("orphan");
+			Ui.Click(form.Canvas(), orphan.X + 2, orphan.Y + 2);
+			form.Click("&View", "&Home");
 
 			form.Click("&Edit", "&Garbage Collect");
 			Assert.DoesNotContain("orphan", form.Texts());
 			Assert.DoesNotContain("weird", form.Texts());
 			Assert.Equal(new[] { "root", "", "home", "is", "kind" }, form.Network().GetNodes().Select(node => node.Content));
 			Assert.Equal("&Undo Garbage Collect", form.Item("&Edit", "&Undo").Text);
+			form.Click("&View", "&Back");
+			Assert.Equal("home", form.Texts()[0]);
 
 			form.Click("&Edit", "&Undo");
 			Assert.Contains("orphan", form.Texts());

@@ -317,13 +317,15 @@ namespace Tests
 		[Fact]
 		public void DraggingALinesEndRelinksItAndControlCopiesIt()
 		{
-			var form = SiaUi.Form(SiaUi.Links("root||home", "home||a", "home||b", "home||c"));
+			var form = SiaUi.Form(SiaUi.Links("root||home", "x|likes|home", "home||a", "home||b", "home||c"));
 			form.Drag(form.Line("a", 0.75f), form.Where("b") + new PointF(2, 2));
 			Assert.Equal(">b >c", form.Children("home"));
 			Assert.Equal(">a", form.Children("b"));
 			form.Drag(form.Line("c", 0.75f), form.Where("b") + new PointF(2, 2), Keys.Control);
 			Assert.Equal(">b >c", form.Children("home"));
 			Assert.Equal(">a >c", form.Children("b"));
+			form.Drag(form.Line("x"), form.Where("root") + new PointF(2, 2));
+			Assert.Equal("likes>home >home", form.Children("root"));
 		}
 
 		[Fact]

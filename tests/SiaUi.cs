@@ -93,15 +93,15 @@ namespace Tests
 		public static void RightClick(this MainForm form, PointF where) => Ui.Click(form.Canvas(), where.X, where.Y, MouseButtons.Alternate);
 
 		/// <summary>
-		/// A point on the line from a descendant back to the view it hangs from: at proportion 0
-		/// the descendant's end, at 1 the other.
+		/// A point on the line from a view back to the view it hangs from: at proportion 0 the
+		/// view's end, at 1 the other.
 		/// </summary>
 		public static PointF Line(this MainForm form, string text, float proportion = 0.5f)
 		{
 			var view = form.View(text);
 			var back = view.Field<object>("Back");
-			var from = (PointF)view.GetType().GetProperty("LineToParentPos").GetValue(view);
-			var to = (PointF)back.GetType().GetProperty("LineToChildPos").GetValue(back);
+			var from = (PointF)view.GetType().GetProperty("BackLinePos").GetValue(view);
+			var to = (PointF)back.GetType().GetMethod("GetForwardLinePos").Invoke(back, new[] { view.Field<object>("TheSide") });
 			return from + (to - from) * proportion;
 		}
 

@@ -950,6 +950,10 @@ document.writeln('</ul>')
             }
             foreach (var id in remove)
             {
+                if (this.RemovingNode != null)
+                {
+                    this.RemovingNode(this.Nodes[id]);
+                }
                 this.Nodes.Remove(id);
             }
         }

@@ -60,7 +60,7 @@ namespace Sia
       if (pos < 0 || pos > Children.Count) {
         throw new ArgumentOutOfRangeException ("Invalid pos " + pos);
       }
-      if (parentPos < 0 || parentPos > Parents.Count) {
+      if (parentPos < 0 || parentPos > child.Parents.Count) {
         throw new ArgumentOutOfRangeException ("Invalid parentPos " + parentPos);
       }
       Triple triple = new Triple (this, with, child);
