@@ -1,4 +1,6 @@
 using System;
+using System.Diagnostics;
+using System.IO;
 using System.Linq;
 using Eto.Drawing;
 using Eto.Forms;
@@ -51,16 +53,22 @@ namespace Tests
 		[Fact]
 		public void StubsColoursAndFontsFollowTheNetwork()
 		{
-			var network = SiaUi.Links("root||home", "root||child", "home||child", "home|is|warm", "warm|color|#ff0000", "child|background-color|#00ff00");
+			var network = SiaUi.Links("root||home", "root||child", "home||child", "home|is|warm", "warm|color|#ff0000", "child|background-color|#00ff00", "home||notes", "notes|color|#zzzzzz");
 			for (int i = 0; i < 40; i++)
 				network.GetNode("home").AddChild(network.GetNode(""), network.NewNode("leaf " + i));
+			var log = new StringWriter();
+			var listener = new TextWriterTraceListener(log);
+			Trace.Listeners.Add(listener);
 			var form = SiaUi.Form(network);
 			form.Paint();
+			Trace.Listeners.Remove(listener);
 
 			Assert.Equal(1, form.View("child").Field<int>("NumParentStubs"));
 			Assert.Equal(1, form.View("root").Field<int>("NumChildStubs"));
 			Assert.Equal(Color.Parse("#ff0000"), form.View("home").Field<Color>("Color"));
 			Assert.Equal(Color.Parse("#00ff00"), form.View("child").Field<Color>("BackgroundColor"));
+			Assert.Equal(form.View("child").Field<Color>("Color"), form.View("notes").Field<Color>("Color"));
+			Assert.Contains("Invalid colour '#zzzzzz', is color of 'notes'", log.ToString());
 			Assert.True(form.View("leaf 0").Field<Font>("Font").Size < Config.FontSize);
 		}
 

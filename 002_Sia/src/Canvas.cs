@@ -1267,7 +1267,7 @@ namespace Sia
 					}
 					else
 					{
-						Canvas.LogError("Invalid colour '" + node.Content + "', is color of '" + node.Content + "'");
+						Canvas.LogError("Invalid colour '" + colorProperties.ElementAt(0).Content + "', is color of '" + node.Content + "'");
 					}
 				}
 
@@ -1281,7 +1281,7 @@ namespace Sia
 					}
 					else
 					{
-						Canvas.LogError("Invalid  background-colour '" + node.Content + "', is color of '" + node.Content + "'");
+						Canvas.LogError("Invalid  background-colour '" + backgroundColorProperties.ElementAt(0).Content + "', is color of '" + node.Content + "'");
 					}
 				}
 			}
@@ -1566,6 +1566,7 @@ namespace Sia
 
 		public void LogError(string message)
 		{
+			System.Diagnostics.Debug.WriteLine(message);
 		}
 
 		/// <summary>
