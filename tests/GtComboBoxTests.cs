@@ -96,8 +96,8 @@ namespace Tests
 			Assert.False(DropDown.Visible);
 
 			Ui.Click(button, 1, 1);
-			Ui.Move(ListContent, 5, 2 * 14.4f + 3);
-			Ui.Click(ListContent, 5, 2 * 14.4f + 3);
+			Ui.Move(ListContent, 5, 2 * 14.4f + 10);
+			Ui.Click(ListContent, 5, 2 * 14.4f + 10);
 			Assert.Equal("bravo", Text.Text);
 			Assert.False(DropDown.Visible);
 

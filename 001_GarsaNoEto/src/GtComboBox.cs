@@ -449,8 +449,8 @@ namespace GarsaNo.Eto
 
           MouseMove += (s, e) =>
           {
-            // Row under the pointer, rounded: Y 20 / 15.6 + 0.5 gives row 1.
-            int dhi = (int)(e.Location.Y / DropDownWindow.LineHeight + 0.5);
+            // Row under the pointer: Y 20 / 15.6 gives row 1.
+            int dhi = (int)(e.Location.Y / DropDownWindow.LineHeight);
             if (HightlightIndex != dhi)
             {
               HightlightIndex = dhi;
