@@ -164,11 +164,11 @@ namespace Emitter {
     {
         // auto generated from KeyRouter.cs KeysSetter.Generate()");
 
-                foreach (global::Eto.Forms.Keys e in Enum.GetValues(typeof(global::Eto.Forms.Keys)))
+                foreach (var n in Enum.GetNames(typeof(global::Eto.Forms.Keys)))
                 {
+                    var e = (global::Eto.Forms.Keys)Enum.Parse(typeof(global::Eto.Forms.Keys), n);
                     if ((e & global::Eto.Forms.Keys.ModifierMask) != 0 || e == global::Eto.Forms.Keys.None)
                         continue;
-                    var n = Enum.GetName(typeof(global::Eto.Forms.Keys), e);
                     w.WriteLine(@"
         public KeyActionsIo {0}
         {{
