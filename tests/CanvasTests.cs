@@ -167,6 +167,7 @@ namespace Tests
 		public void FindMatchesLiterallyWithOrWithoutCaseAndWrapsRound()
 		{
 			var form = SiaUi.Form(SiaUi.Links("root||home", "home||apple", "home||APPLE", "home||abc", "home||a.c"));
+			Assert.False(form.Item("&Edit", "Find &Next").Enabled);
 			Ui.Answer(Find("apple", false));
 			form.Click("&Edit", "&Find");
 			Assert.Equal("apple", form.Texts()[0]);

@@ -23,6 +23,7 @@ namespace Tests
 			Config.PrintSettings = new PrintSettings();
 			var form = new MainForm(fileName);
 			Application.Instance.MainForm = form;
+			form.Show();
 			return form;
 		}
 

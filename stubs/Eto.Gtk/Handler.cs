@@ -124,6 +124,8 @@ namespace Eto.GtkSharp
 				return Keys.Control;
 			if (name == "RecurseToChildren")
 				return true;
+			if (Type == typeof(SystemColors.IHandler))
+				return Color.FromRgb(0x101010 * (Array.FindIndex(Type.GetProperties(), p => p.Name == name) + 1));
 			if (name == "VisualControls")
 				return (Widget as Eto.Forms.Container)?.Controls ?? Enumerable.Empty<Control>();
 			return Default(type);
@@ -164,13 +166,17 @@ namespace Eto.GtkSharp
 		static Graphics NewGraphics(Size size) => new Graphics(new Bitmap(size, PixelFormat.Format32bppRgba));
 
 		/// <summary>
-		/// LoadComplete and Shown, as a toolkit raises them once the window is on screen.
+		/// LoadComplete, Shown and SizeChanged, as a toolkit raises them once the window is on
+		/// screen and its sizes are given.
 		/// </summary>
 		static void ShowWindow(Window window)
 		{
 			((Window.ICallback)CallbackOf(window)).OnLoadComplete(window, EventArgs.Empty);
 			foreach (var control in window.Children.Prepend(window).ToList())
+			{
 				((Control.ICallback)CallbackOf(control)).OnShown(control, EventArgs.Empty);
+				((Control.ICallback)CallbackOf(control)).OnSizeChanged(control, EventArgs.Empty);
+			}
 		}
 
 		DialogResult ShowDialog()
