@@ -29,6 +29,9 @@ namespace Tests
 			router.F5 += Add("a");
 			router.F5 += Add("b");
 			router.Control.Shift.X += Add("x");
+			var control = router.Control;
+			control.Shift.Y += Add("shift y");
+			control.Y += Add("y");
 			router[new KeySeqDesc(Keys.Alt | Keys.F6)] = router[new KeySeqDesc(Keys.Alt | Keys.F6)] + Add("f6");
 			var up = new KeyUpRouter(Control);
 			up.F5 += Add("up");
@@ -37,9 +40,11 @@ namespace Tests
 			Ui.Key(Control, Keys.X);
 			Ui.Key(Control, Keys.Control | Keys.X);
 			Ui.Key(Control, Keys.Control | Keys.Shift | Keys.X);
+			Ui.Key(Control, Keys.Control | Keys.Y);
+			Ui.Key(Control, Keys.Control | Keys.Shift | Keys.Y);
 			Ui.Key(Control, Keys.Alt | Keys.F6);
 			Ui.KeyUp(Control, Keys.F5);
-			Assert.Equal(new[] { "a", "b", "x", "f6", "up" }, Log);
+			Assert.Equal(new[] { "a", "b", "x", "y", "shift y", "f6", "up" }, Log);
 		}
 
 		[Fact]

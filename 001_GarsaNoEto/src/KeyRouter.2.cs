@@ -105,7 +105,7 @@ namespace GarsaNo.Eto
 			ChordTimer.Interval = ChordTimeout.TotalSeconds;
 			// A chord that is not completed within the timeout is dropped, so the next key starts
 			// a new sequence.
-			ChordTimer.Elapsed += (s,e) => ChordSoFar.Clear();
+			ChordTimer.Elapsed += (s,e) => { ChordTimer.Stop(); ChordSoFar.Clear(); };
 		}
 
 		protected void HandleKey(object s, KeyEventArgs e)
@@ -130,6 +130,7 @@ namespace GarsaNo.Eto
 					if (action == null)		// placeholder - means out of sequence but valid so far as chords go
 					{
 						ChordSoFar = new KeySeqDesc(ChordSoFar, e);
+						ChordTimer.Stop();
 						ChordTimer.Start();
 						e.Handled = true;
 						return;

@@ -296,7 +296,7 @@ namespace Emitter {
         }
         public KeyModifierSetter(KeyRouter router, KeySeqDesc state, KeyModifiers modifiers) : base(router, state)
         {
-            Modifiers = modifiers;
+            Modifiers = new KeyModifiers { Control = modifiers.Control, Shift = modifiers.Shift, Alt = modifiers.Alt };
         }
 
         public override KeyActionsIo GetKey(global::Eto.Forms.Keys key) { return Router.Get(new KeySeqDesc(State, Modifiers, key)); }
