@@ -68,6 +68,12 @@ namespace Tests
 			Key(Keys.I, 'i');
 			Assert.Equal("item 1", Text.Text);
 			Assert.Equal(3, Box.SelectedIndex);
+
+			Box = new GtComboBox { DataStore = new object[] { "red", "green" }, ReadOnly = true };
+			new Form { Content = Box }.Show();
+			Text = Box.Children.OfType<TextBox>().Single();
+			Key(Keys.G, 'g');
+			Assert.Equal("green", Text.Text);
 		}
 
 		[Fact]
@@ -77,6 +83,7 @@ namespace Tests
 			Key(Keys.Down);
 			Box.ReadOnly = false;
 			Assert.Equal(-1, Box.SelectedIndex);
+			Assert.Null(Box.SelectedValue);
 			Ui.Callback<TextBox.ICallback>(Text).OnTextChanging(Text, new TextChangingEventArgs("z", new Range<int>(0, -1), true));
 			Key(Keys.Z, 'z');
 			Assert.Null(Box.SelectedValue);
@@ -90,7 +97,8 @@ namespace Tests
 			var button = Box.Children.OfType<ImageView>().Single();
 			Ui.Click(button, 1, 1);
 			Assert.True(DropDown.Visible);
-			ListContent.Size = new Size(100, 300);
+			Box.Width = 120;
+			Assert.Equal(100, ListContent.Width);
 			Assert.Equal("\"alpha\" at 0,0", Ui.Paint(ListContent)[0]);
 			Ui.Click(button, 1, 1);
 			Assert.False(DropDown.Visible);

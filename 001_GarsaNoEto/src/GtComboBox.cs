@@ -90,7 +90,9 @@ namespace GarsaNo.Eto
           {
             // Scrolls so the selected row is at the top, e.g. index 5 with LineHeight 15.6 gives
             // (int)(78 + 0.5) = 78.
+            Scrolling = true;
             DropDown.Scrollable.ScrollPosition = new Point(0, (int)(value * DropDown.LineHeight + 0.5));
+            Scrolling = false;
             // Keeping LastScrollPosition in step means the Scroll handler measures its next delta
             // from here instead of snapping a further line.
             DropDown.LastScrollPosition = DropDown.Scrollable.ScrollPosition.Y;
@@ -109,6 +111,10 @@ namespace GarsaNo.Eto
     /// pick or navigation key resets it.
     /// </summary>
     private bool Written;
+    /// <summary>
+    /// True while SelectedIndex scrolls the list, so the Scroll handler keeps the index it set.
+    /// </summary>
+    private bool Scrolling;
     private string Prefix = "";
     private DateTime LastKeyTime = DateTime.Now;
     /// <summary>
@@ -155,6 +161,7 @@ namespace GarsaNo.Eto
 
       LoadComplete += (s, e) =>
       {		// Delayed loading next to items to set in initializer
+        DropDown.Dispose();
         DropDown = new DropDownWindow(this) { Owner = ParentWindow };
         DropDown.Visible = false;
         DropDown.ListContent.GotFocus += HandleGotFocus;
@@ -167,8 +174,10 @@ namespace GarsaNo.Eto
         // beforehand.
         if (!DataStore.IsEmpty() && SelectedIndex != -1)
           TextControl.Text = GetText(DataStore[SelectedIndex]);
+        Written = false;
         int drw = 0;
-        // Before layout Width can be 0, which leaves the list content 0 wide.
+        // Before layout Width can be 0, which leaves the list content 0 wide until the box is
+        // sized.
         if (Width > 0)
           drw = Width - ListContentRightGap;
 
@@ -285,17 +294,24 @@ namespace GarsaNo.Eto
       SizeChanged += (s, e) =>
       {
         sizeMove();
+        if (Width > 0)
+        {
+          DropDown.ListContent.Width = Width - ListContentRightGap;
+          DropDown.Scrollable.ScrollSize = DropDown.ListContent.Size;
+        }
       };
     }
 
     private void HandleLostFocus(object sender, EventArgs e)
     {
       Border.BorderColor = SystemColors.DisabledText;
+      Border.Invalidate();
     }
 
     private void HandleGotFocus(object sender, EventArgs e)
     {
       Border.BorderColor = SystemColors.Highlight;
+      Border.Invalidate();
     }
 
     private void HandleKeyDown(object sender, KeyEventArgs e)
@@ -311,8 +327,7 @@ namespace GarsaNo.Eto
         string prefix = Prefix.ToLower();
         for (int i = 0; i < DataStore.Count; i++)
         {
-          // Items are read as ListItem here, unlike GetText elsewhere.
-          string item = (DataStore[i] as ListItem).Text;
+          string item = GetText(DataStore[i]);
           // Case-insensitive prefix match; the first matching item in store order wins.
           if (item.Substring(0, Math.Min(item.Length, prefix.Length)).ToLower() == prefix)
           {
@@ -347,7 +362,7 @@ namespace GarsaNo.Eto
     {
       get
       {
-        if (Written)
+        if (Written || SelectedIndex == -1)
           return null;
         return DataStore[SelectedIndex];
       }
@@ -417,8 +432,10 @@ namespace GarsaNo.Eto
             Scrollable.ScrollPosition = new Point(0, LastScrollPosition - delta);
           }
           LastScrollPosition = Scrollable.ScrollPosition.Y;
-          // The top visible row becomes the selection, e.g. Y 47 / 15.6 gives index 3.
-          GtComboBox.SelectedIndex = (int)(Scrollable.ScrollPosition.Y / LineHeight);
+          // On a scroll by the user the top visible row becomes the selection, e.g. Y 47 / 15.6
+          // gives index 3.
+          if (!GtComboBox.Scrolling)
+            GtComboBox.SelectedIndex = (int)(Scrollable.ScrollPosition.Y / LineHeight);
           ListContent.Invalidate();
         };
 
@@ -484,7 +501,7 @@ namespace GarsaNo.Eto
         {
           var g = e.Graphics;
           g.Clear(SystemColors.WindowBackground);
-          var font = new Font(SystemFont.Default);
+          using var font = new Font(SystemFont.Default);
           var clr = GtComboBox.TextColor;
           var p = new PointF(DropDownWindow.Scrollable.ScrollPosition.X, DropDownWindow.Scrollable.ScrollPosition.Y);
 
