@@ -185,6 +185,13 @@ namespace Tests
 			Assert.False(closed);
 			Assert.Contains("kept", form.Texts());
 
+			Directory.CreateDirectory(file + ".tmp");
+			Ui.Answer(Ui.Reply(DialogResult.Yes), Ui.Reply(DialogResult.Ok));
+			form.Click("&File", "&New");
+			Assert.StartsWith("Error creating new document:", (string)Ui.Asked[1]);
+			Assert.Contains("kept", form.Texts());
+			Directory.Delete(file + ".tmp");
+
 			Ui.Answer(Ui.Reply(DialogResult.Yes));
 			form.Click("&File", "&New");
 			Assert.Contains("kept", File.ReadAllText(file));

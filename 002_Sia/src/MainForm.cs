@@ -68,12 +68,14 @@ namespace Sia
             };
             New.Executed += (object sender, EventArgs ev) =>
             {
+                bool saveChecked = false;
                 try
                 {
                     // Runs before anything is replaced, so a cancel at the prompt leaves the
                     // current document untouched.
                     if(!CheckSave(Canvas.Network))
                         return;
+                    saveChecked = true;
                     Network network = Network.NewNetwork();
                     // Layout follows SetNetwork so the canvas is arranged for the new document.
                     Canvas.SetNetwork(network);
@@ -84,11 +86,15 @@ namespace Sia
                 catch(Exception ex)
                 {
                     MessageBox.Show("Error creating new document:\n" + ex.Message, "Error creating new document", MessageBoxButtons.OK, MessageBoxType.Error);
-                    // After a failure the canvas still gets a document, built with the
-                    // parameterless constructor instead of NewNetwork.
+                    // A failed save keeps the unsaved document. After any later failure the canvas
+                    // still gets a document, built with the parameterless constructor instead of
+                    // NewNetwork.
+                    if(!saveChecked)
+                        return;
                     Network network = new Network();
                     Canvas.SetNetwork(network);
                     Canvas.Layout();
+                    SetTitle("");
                 }
             };
 
