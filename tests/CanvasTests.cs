@@ -34,6 +34,7 @@ namespace Tests
 			network.GetNode("home").AddChild(network.GetNode("note"), network.NewNode(""));
 			network.GetNode("home").AddChild(network.GetNode(""), network.NewNode(string.Join(" ", Enumerable.Repeat("word", 12))));
 			network.GetNode("home").AddChild(network.GetNode(""), network.NewNode(string.Join("\n", Enumerable.Repeat("line", 30))));
+			network.GetNode("home").AddChild(network.GetNode(""), network.NewNode(new string('\n', 30) + "low"));
 			var form = SiaUi.Form(network);
 
 			var texts = form.Texts();
@@ -48,6 +49,7 @@ namespace Tests
 			var cut = texts.Single(text => text.StartsWith("line\n"));
 			Assert.EndsWith("…", cut);
 			Assert.True(cut.Count(c => c == '\n') < 29);
+			Assert.Contains("…", texts);
 		}
 
 		[Fact]

@@ -1570,8 +1570,9 @@ namespace Sia
 		}
 
 		/// <summary>
-		/// The network and focus are serialized on every layout, so the key and mouse routers'
-		/// exception handler can roll back to the last state that laid out without error.
+		/// The network and focus are serialized on every layout that goes through, so the key and
+		/// mouse routers' exception handler can roll back to the last state that laid out without
+		/// error.
 		/// </summary>
 		public void Layout(Size size)
 		{
@@ -1579,8 +1580,7 @@ namespace Sia
 
 			var stream = new MemoryStream();
 			Network.Write(stream);
-			SavedState = stream.ToArray();
-			SavedFocusNodeId = FocusNode.Id;
+			int savedFocusNodeId = FocusNode.Id;
 
 			#endregion
 
@@ -1891,6 +1891,11 @@ namespace Sia
 				currentGeneration = nextGeneration;
 				nextGeneration = new List<ViewInfo>();
 			}
+
+			// Kept only once the layout has gone through, so recovery never restores a state that
+			// fails to lay out.
+			SavedState = stream.ToArray();
+			SavedFocusNodeId = savedFocusNodeId;
 
 			Selected = null;
 

@@ -116,7 +116,7 @@ namespace Sia
 								break;
 							last--;
 						}
-						WrappedContent = WrappedContent.Substring(0, lastBreak) + "\n" + lineToBeat;
+						WrappedContent = WrappedContent.Substring(0, lastBreak + 1) + lineToBeat;
 						return;
 					}
 
