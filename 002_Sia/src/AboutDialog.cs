@@ -29,7 +29,7 @@ namespace Sia
 			Credits.Click += (s, e) => MessageBox.Show(this, "Some icons © VisualPharm.\nhttp://www.visualpharm.com", "Required Accreditation", MessageBoxType.Information);
 			// Shell execution opens the link text in the default browser. The displayed text is
 			// also the target, so editing it changes where the link goes.
-			Link.Click += (s, e) => new Process { StartInfo = { UseShellExecute = true, FileName = Link.Text } }.Start();
+			Link.Click += (s, e) => { using var process = new Process { StartInfo = { UseShellExecute = true, FileName = Link.Text } }; process.Start(); };
 			
 			SiaImage.Image = Bitmap.FromResource("Sia.Icons.Sia.png");
 			// The empty cell between Credits and Ok takes the spare width, pushing the two buttons

@@ -3,11 +3,13 @@ using System.Collections.Generic;
 namespace Sia
 {
 	/// <summary>
-	/// Duplicates are dropped by Triple's own Equals and GetHashCode.
+	/// Duplicates, triples of the same parent, with and child, are dropped.
 	/// </summary>
 	public class TriplesSet : HashSet<Triple>
 	{
-		public TriplesSet()
+		public TriplesSet() : base(EqualityComparer<Triple>.Create(
+			(a, b) => a.Parent == b.Parent && a.With == b.With && a.Child == b.Child,
+			triple => System.HashCode.Combine(triple.Parent, triple.With, triple.Child)))
 		{
 
 		}
