@@ -186,9 +186,12 @@ namespace Tests
 			Assert.Contains("kept", form.Texts());
 
 			Directory.CreateDirectory(file + ".tmp");
-			Ui.Answer(Ui.Reply(DialogResult.Yes), Ui.Reply(DialogResult.Ok));
+			Ui.Answer(Ui.Reply(DialogResult.Yes), Ui.Reply(DialogResult.Ok), Ui.Reply(DialogResult.Yes), Ui.Reply(DialogResult.Ok));
 			form.Click("&File", "&New");
 			Assert.StartsWith("Error creating new document:", (string)Ui.Asked[1]);
+			form.Menu.QuitItem.PerformClick();
+			Assert.StartsWith("Error saving document:", (string)Ui.Asked[3]);
+			Assert.False(closed);
 			Assert.Contains("kept", form.Texts());
 			Directory.Delete(file + ".tmp");
 

@@ -437,8 +437,17 @@ namespace Sia
             // Cancelling at the save prompt keeps the window open.
             Closing += (object s, CancelEventArgs e) =>
             {
-                if(!CheckSave(Canvas.Network))
+                try
+                {
+                    if(!CheckSave(Canvas.Network))
+                        e.Cancel = true;
+                }
+                catch(Exception ex)
+                {
+                    // A failed save keeps the window open, so the unsaved changes are not lost.
+                    MessageBox.Show("Error saving document:\n" + ex.Message, "Error saving document", MessageBoxButtons.OK, MessageBoxType.Error);
                     e.Cancel = true;
+                }
             };
 
             
