@@ -1580,7 +1580,6 @@ namespace Sia
 
 			var stream = new MemoryStream();
 			Network.Write(stream);
-			int savedFocusNodeId = FocusNode.Id;
 
 			#endregion
 
@@ -1895,7 +1894,7 @@ namespace Sia
 			// Kept only once the layout has gone through, so recovery never restores a state that
 			// fails to lay out.
 			SavedState = stream.ToArray();
-			SavedFocusNodeId = savedFocusNodeId;
+			SavedFocusNodeId = FocusNode.Id;
 
 			Selected = null;
 
