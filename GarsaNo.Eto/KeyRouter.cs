@@ -1,396 +1,264 @@
 using System;
-using System.Collections.Generic;
 using System.Linq;
-using System.IO;
+using System.Collections.Generic;
 using Eto.Forms;
 
 namespace GarsaNo.Eto
 {
-    public class KeyDesc : KeyModifiers
-    {
-        public global::Eto.Forms.Keys Key;
+	/// <summary>
+	/// Maps key sequences, including multi-key chords, to lists of actions and runs them from a
+	/// control's key events.
+	/// </summary>
+	public class KeyRouter : KeysSetter
+	{
+		private class SequencesDict : Dictionary<KeySeqDesc, KeyActionsList>
+		{
+			public void AddKeyAction(KeySeqDesc keyDesc, KeyAction action)
+			{
+				KeyActionsList actions;
+				// Creates the list on first use, so a placeholder or action can be added for a
+				// sequence that has no entry yet.
+				if (!TryGetValue(keyDesc, out actions))
+				{
+					actions = new KeyActionsList();
+					this[keyDesc] = actions;
+				}
+				actions.Add(action);
+				actions.Check();
+			}
 
-        public KeyDesc (global::Eto.Forms.Keys key)
-        {
-            Control = ((int)key & (int)global::Eto.Forms.Keys.Control) != 0;
-            Shift = ((int)key & (int)global::Eto.Forms.Keys.Shift) != 0;
-            Alt = ((int)key & (int)global::Eto.Forms.Keys.Alt) != 0;
-            Key = key & global::Eto.Forms.Keys.KeyMask;
-        }
-        public KeyDesc (global::Eto.Forms.KeyEventArgs e)
-        {
-            Control = e.Control;
-            Shift = e.Shift;
-            Alt = e.Alt;
-            Key = e.Key;
-        }
-        public KeyDesc (KeyModifiers modifiers, global::Eto.Forms.Keys key)
-        {
-            Control = modifiers.Control;
-            Shift = modifiers.Shift;
-            Alt = modifiers.Alt;
-            Key = key;
-        }
-        public KeyDesc (KeyModifiers modifiers, KeyDesc seq)
-        {
-            Control = modifiers.Control || seq.Control;
-            Shift = modifiers.Shift || seq.Shift;
-            Alt = modifiers.Alt || seq.Alt;
-            Key = seq.Key;
-        }
-
-        public override bool Equals(object other)
-        {
-            var o = other as KeyDesc;
-            if (o == null)
-                return false;
-            return Key == o.Key && Control == o.Control && Shift == o.Shift && Alt == o.Alt;
-        }
-        public override int GetHashCode()
-        {
-            var o = (Control ? 1 : 0) | (Shift ? 2 : 0) | (Alt ? 4 : 0);
-            return (o << 16) ^ Key.GetHashCode();
-        }
-
-        public static implicit operator KeyDesc(global::Eto.Forms.Keys key)
-        {
-            return new KeyDesc(key);
-        }
-
-        public override string ToString()
-        {
-            var s = base.ToString();
-            if (s.Length > 0)
-                s += "+";
-            return s + Key.ToShortcutString("+");
-        }
-    }
-
-    public class KeySeqDesc: List<KeyDesc>
-    {
-        public KeySeqDesc()
-        {
-        }
-        public KeySeqDesc(KeyDesc key)
-        {
-            Add(key);
-        }
-        public KeySeqDesc(KeyModifiers modifiers, KeyDesc key)
-        {
-            Add(new KeyDesc(modifiers, key));
-        }
-        public KeySeqDesc(KeySeqDesc state, KeyDesc seq)
-        {
-            AddRange(state);
-            Add(seq);
-        }
-        public KeySeqDesc(KeySeqDesc state, KeyModifiers modifiers, KeyDesc seq)
-        {
-            AddRange(state);
-            Add(new KeyDesc(modifiers, seq));
-        }
-        public KeySeqDesc(KeySeqDesc state, global::Eto.Forms.KeyEventArgs e)
-        {
-            AddRange(state);
-            Add(new KeyDesc(e));
-        }
-        public KeySeqDesc(global::Eto.Forms.KeyEventArgs e)
-        {
-            Add(new KeyDesc(e));
-        }
-        public bool IsChord { get { return Count >= 2; } }
-        public KeySeqDesc ChordBase
-        {
-            get
-            {
-                var o = new KeySeqDesc();
-                o.AddRange(GetRange(0, Count - 1));
-                return o;
-            }
-        }
-        public bool StartsWith(KeySeqDesc kbase)
-        {
-            if (Count <= kbase.Count)
-                return false;
-            return this.SequenceEqual(kbase, kbase.Count);
-        }
-
-        public override string ToString()
-        {
-            return string.Join(", ", this);
-        }
-
-        public override bool Equals(object other)
-        {
-            var o = other as KeySeqDesc;
-            if (o == null)
-                return false;
-            return this.SequenceEqual(o);
-        }
-        public override int GetHashCode()
-        {
-            int o = 0;
-            int i = 0;
-            foreach (KeyDesc k in this)
-            {
-                o ^= (k.GetHashCode() << i);
-                ++i;
-                if (i == 32)
-                    i = 0;
-            }
-            return o;
-        }
-    }
-
-    // helpers to set keys
-    public abstract class KeysSetter
-    {
-        protected KeysSetter(){}
-        public abstract KeyActionsIo GetKey(global::Eto.Forms.Keys keys);
-        public abstract void SetKey(global::Eto.Forms.Keys keys, KeyActionsIo actions);
-
-        public static void Generate()
-        {
-            using (TextWriter w = new StreamWriter("Emitter/GUI/KeysRouter_KeysSetter_AutoGenerated.cs"))
-            {
-                w.WriteLine(
-@"// DO NOT EDIT
-// FILE AUTO GENERATED FROM KeyRouter.cs KeysSetter.Generate()
-
-using Eto.Forms;
-
-namespace Emitter {
-    public partial class KeysSetter
-    {
-        // auto generated from KeyRouter.cs KeysSetter.Generate()");
-
-                foreach (var n in Enum.GetNames(typeof(global::Eto.Forms.Keys)))
-                {
-                    var e = (global::Eto.Forms.Keys)Enum.Parse(typeof(global::Eto.Forms.Keys), n);
-                    if ((e & global::Eto.Forms.Keys.ModifierMask) != 0 || e == global::Eto.Forms.Keys.None)
-                        continue;
-                    w.WriteLine(@"
-        public KeyActionsIo {0}
-        {{
-            get
-            {{
-                return GetKey(Keys.{0});
-            }}
-            set
-            {{
-                SetKey(Keys.{0}, value);
-            }}
-        }}", n);
-                }
-                w.WriteLine(
-@"
-    }
-}");
-            }
-        }
-
-                
-        public KeyActionsIo A { get { return GetKey(global::Eto.Forms.Keys.A); } set { SetKey(global::Eto.Forms.Keys.A, value);  } }
-        public KeyActionsIo B { get { return GetKey(global::Eto.Forms.Keys.B); } set { SetKey(global::Eto.Forms.Keys.B, value);  } }
-        public KeyActionsIo C { get { return GetKey(global::Eto.Forms.Keys.C); } set { SetKey(global::Eto.Forms.Keys.C, value);  } }
-        public KeyActionsIo D { get { return GetKey(global::Eto.Forms.Keys.D); } set { SetKey(global::Eto.Forms.Keys.D, value);  } }
-        public KeyActionsIo E { get { return GetKey(global::Eto.Forms.Keys.E); } set { SetKey(global::Eto.Forms.Keys.E, value);  } }
-        public KeyActionsIo F { get { return GetKey(global::Eto.Forms.Keys.F); } set { SetKey(global::Eto.Forms.Keys.F, value);  } }
-        public KeyActionsIo G { get { return GetKey(global::Eto.Forms.Keys.G); } set { SetKey(global::Eto.Forms.Keys.G, value);  } }
-        public KeyActionsIo H { get { return GetKey(global::Eto.Forms.Keys.H); } set { SetKey(global::Eto.Forms.Keys.H, value);  } }
-        public KeyActionsIo I { get { return GetKey(global::Eto.Forms.Keys.I); } set { SetKey(global::Eto.Forms.Keys.I, value);  } }
-        public KeyActionsIo J { get { return GetKey(global::Eto.Forms.Keys.J); } set { SetKey(global::Eto.Forms.Keys.J, value);  } }
-        public KeyActionsIo K { get { return GetKey(global::Eto.Forms.Keys.K); } set { SetKey(global::Eto.Forms.Keys.K, value);  } }
-        public KeyActionsIo L { get { return GetKey(global::Eto.Forms.Keys.L); } set { SetKey(global::Eto.Forms.Keys.L, value);  } }
-        public KeyActionsIo M { get { return GetKey(global::Eto.Forms.Keys.M); } set { SetKey(global::Eto.Forms.Keys.M, value);  } }
-        public KeyActionsIo N { get { return GetKey(global::Eto.Forms.Keys.N); } set { SetKey(global::Eto.Forms.Keys.N, value);  } }
-        public KeyActionsIo O { get { return GetKey(global::Eto.Forms.Keys.O); } set { SetKey(global::Eto.Forms.Keys.O, value);  } }
-        public KeyActionsIo P { get { return GetKey(global::Eto.Forms.Keys.P); } set { SetKey(global::Eto.Forms.Keys.P, value);  } }
-        public KeyActionsIo Q { get { return GetKey(global::Eto.Forms.Keys.Q); } set { SetKey(global::Eto.Forms.Keys.Q, value);  } }
-        public KeyActionsIo R { get { return GetKey(global::Eto.Forms.Keys.R); } set { SetKey(global::Eto.Forms.Keys.R, value);  } }
-        public KeyActionsIo S { get { return GetKey(global::Eto.Forms.Keys.S); } set { SetKey(global::Eto.Forms.Keys.S, value);  } }
-        public KeyActionsIo T { get { return GetKey(global::Eto.Forms.Keys.T); } set { SetKey(global::Eto.Forms.Keys.T, value);  } }
-        public KeyActionsIo U { get { return GetKey(global::Eto.Forms.Keys.U); } set { SetKey(global::Eto.Forms.Keys.U, value);  } }
-        public KeyActionsIo V { get { return GetKey(global::Eto.Forms.Keys.V); } set { SetKey(global::Eto.Forms.Keys.V, value);  } }
-        public KeyActionsIo W { get { return GetKey(global::Eto.Forms.Keys.W); } set { SetKey(global::Eto.Forms.Keys.W, value);  } }
-        public KeyActionsIo X { get { return GetKey(global::Eto.Forms.Keys.X); } set { SetKey(global::Eto.Forms.Keys.X, value);  } }
-        public KeyActionsIo Y { get { return GetKey(global::Eto.Forms.Keys.Y); } set { SetKey(global::Eto.Forms.Keys.Y, value);  } }
-        public KeyActionsIo Z { get { return GetKey(global::Eto.Forms.Keys.Z); } set { SetKey(global::Eto.Forms.Keys.Z, value);  } }
-        public KeyActionsIo F1 { get { return GetKey(global::Eto.Forms.Keys.F1); } set { SetKey(global::Eto.Forms.Keys.F1, value);  } }
-        public KeyActionsIo F2 { get { return GetKey(global::Eto.Forms.Keys.F2); } set { SetKey(global::Eto.Forms.Keys.F2, value);  } }
-        public KeyActionsIo F3 { get { return GetKey(global::Eto.Forms.Keys.F3); } set { SetKey(global::Eto.Forms.Keys.F3, value);  } }
-        public KeyActionsIo F4 { get { return GetKey(global::Eto.Forms.Keys.F4); } set { SetKey(global::Eto.Forms.Keys.F4, value);  } }
-        public KeyActionsIo F5 { get { return GetKey(global::Eto.Forms.Keys.F5); } set { SetKey(global::Eto.Forms.Keys.F5, value);  } }
-        public KeyActionsIo F6 { get { return GetKey(global::Eto.Forms.Keys.F6); } set { SetKey(global::Eto.Forms.Keys.F6, value);  } }
-        public KeyActionsIo F7 { get { return GetKey(global::Eto.Forms.Keys.F7); } set { SetKey(global::Eto.Forms.Keys.F7, value);  } }
-        public KeyActionsIo F8 { get { return GetKey(global::Eto.Forms.Keys.F8); } set { SetKey(global::Eto.Forms.Keys.F8, value);  } }
-        public KeyActionsIo F9 { get { return GetKey(global::Eto.Forms.Keys.F9); } set { SetKey(global::Eto.Forms.Keys.F9, value);  } }
-        public KeyActionsIo F10 { get { return GetKey(global::Eto.Forms.Keys.F10); } set { SetKey(global::Eto.Forms.Keys.F10, value);  } }
-        public KeyActionsIo F11 { get { return GetKey(global::Eto.Forms.Keys.F11); } set { SetKey(global::Eto.Forms.Keys.F11, value);  } }
-        public KeyActionsIo F12 { get { return GetKey(global::Eto.Forms.Keys.F12); } set { SetKey(global::Eto.Forms.Keys.F12, value);  } }
-        public KeyActionsIo D0 { get { return GetKey(global::Eto.Forms.Keys.D0); } set { SetKey(global::Eto.Forms.Keys.D0, value);  } }
-        public KeyActionsIo D1 { get { return GetKey(global::Eto.Forms.Keys.D1); } set { SetKey(global::Eto.Forms.Keys.D1, value);  } }
-        public KeyActionsIo D2 { get { return GetKey(global::Eto.Forms.Keys.D2); } set { SetKey(global::Eto.Forms.Keys.D2, value);  } }
-        public KeyActionsIo D3 { get { return GetKey(global::Eto.Forms.Keys.D3); } set { SetKey(global::Eto.Forms.Keys.D3, value);  } }
-        public KeyActionsIo D4 { get { return GetKey(global::Eto.Forms.Keys.D4); } set { SetKey(global::Eto.Forms.Keys.D4, value);  } }
-        public KeyActionsIo D5 { get { return GetKey(global::Eto.Forms.Keys.D5); } set { SetKey(global::Eto.Forms.Keys.D5, value);  } }
-        public KeyActionsIo D6 { get { return GetKey(global::Eto.Forms.Keys.D6); } set { SetKey(global::Eto.Forms.Keys.D6, value);  } }
-        public KeyActionsIo D7 { get { return GetKey(global::Eto.Forms.Keys.D7); } set { SetKey(global::Eto.Forms.Keys.D7, value);  } }
-        public KeyActionsIo D8 { get { return GetKey(global::Eto.Forms.Keys.D8); } set { SetKey(global::Eto.Forms.Keys.D8, value);  } }
-        public KeyActionsIo D9 { get { return GetKey(global::Eto.Forms.Keys.D9); } set { SetKey(global::Eto.Forms.Keys.D9, value);  } }
-        public KeyActionsIo Minus { get { return GetKey(global::Eto.Forms.Keys.Minus); } set { SetKey(global::Eto.Forms.Keys.Minus, value);  } }
-        public KeyActionsIo Plus { get { return GetKey(global::Eto.Forms.Keys.Plus); } set { SetKey(global::Eto.Forms.Keys.Plus, value);  } }
-        public KeyActionsIo Grave { get { return GetKey(global::Eto.Forms.Keys.Grave); } set { SetKey(global::Eto.Forms.Keys.Grave, value);  } }
-        public KeyActionsIo Insert { get { return GetKey(global::Eto.Forms.Keys.Insert); } set { SetKey(global::Eto.Forms.Keys.Insert, value);  } }
-        public KeyActionsIo Home { get { return GetKey(global::Eto.Forms.Keys.Home); } set { SetKey(global::Eto.Forms.Keys.Home, value);  } }
-        public KeyActionsIo PageUp { get { return GetKey(global::Eto.Forms.Keys.PageUp); } set { SetKey(global::Eto.Forms.Keys.PageUp, value);  } }
-        public KeyActionsIo PageDown { get { return GetKey(global::Eto.Forms.Keys.PageDown); } set { SetKey(global::Eto.Forms.Keys.PageDown, value);  } }
-        public KeyActionsIo Delete { get { return GetKey(global::Eto.Forms.Keys.Delete); } set { SetKey(global::Eto.Forms.Keys.Delete, value);  } }
-        public KeyActionsIo End { get { return GetKey(global::Eto.Forms.Keys.End); } set { SetKey(global::Eto.Forms.Keys.End, value);  } }
-        public KeyActionsIo Divide { get { return GetKey(global::Eto.Forms.Keys.Divide); } set { SetKey(global::Eto.Forms.Keys.Divide, value);  } }
-        public KeyActionsIo Decimal { get { return GetKey(global::Eto.Forms.Keys.Decimal); } set { SetKey(global::Eto.Forms.Keys.Decimal, value);  } }
-        public KeyActionsIo Backspace { get { return GetKey(global::Eto.Forms.Keys.Backspace); } set { SetKey(global::Eto.Forms.Keys.Backspace, value);  } }
-        public KeyActionsIo Up { get { return GetKey(global::Eto.Forms.Keys.Up); } set { SetKey(global::Eto.Forms.Keys.Up, value);  } }
-        public KeyActionsIo Down { get { return GetKey(global::Eto.Forms.Keys.Down); } set { SetKey(global::Eto.Forms.Keys.Down, value);  } }
-        public KeyActionsIo Left { get { return GetKey(global::Eto.Forms.Keys.Left); } set { SetKey(global::Eto.Forms.Keys.Left, value);  } }
-        public KeyActionsIo Right { get { return GetKey(global::Eto.Forms.Keys.Right); } set { SetKey(global::Eto.Forms.Keys.Right, value);  } }
-        public KeyActionsIo Tab { get { return GetKey(global::Eto.Forms.Keys.Tab); } set { SetKey(global::Eto.Forms.Keys.Tab, value);  } }
-        public KeyActionsIo Space { get { return GetKey(global::Eto.Forms.Keys.Space); } set { SetKey(global::Eto.Forms.Keys.Space, value);  } }
-        public KeyActionsIo CapsLock { get { return GetKey(global::Eto.Forms.Keys.CapsLock); } set { SetKey(global::Eto.Forms.Keys.CapsLock, value);  } }
-        public KeyActionsIo ScrollLock { get { return GetKey(global::Eto.Forms.Keys.ScrollLock); } set { SetKey(global::Eto.Forms.Keys.ScrollLock, value);  } }
-        public KeyActionsIo PrintScreen { get { return GetKey(global::Eto.Forms.Keys.PrintScreen); } set { SetKey(global::Eto.Forms.Keys.PrintScreen, value);  } }
-        public KeyActionsIo NumberLock { get { return GetKey(global::Eto.Forms.Keys.NumberLock); } set { SetKey(global::Eto.Forms.Keys.NumberLock, value);  } }
-        public KeyActionsIo Enter { get { return GetKey(global::Eto.Forms.Keys.Enter); } set { SetKey(global::Eto.Forms.Keys.Enter, value);  } }
-        public KeyActionsIo Escape { get { return GetKey(global::Eto.Forms.Keys.Escape); } set { SetKey(global::Eto.Forms.Keys.Escape, value);  } }
-        public KeyActionsIo Menu { get { return GetKey(global::Eto.Forms.Keys.Menu); } set { SetKey(global::Eto.Forms.Keys.Menu, value);  } }
-        public KeyActionsIo Backslash { get { return GetKey(global::Eto.Forms.Keys.Backslash); } set { SetKey(global::Eto.Forms.Keys.Backslash, value);  } }
-        public KeyActionsIo Equal { get { return GetKey(global::Eto.Forms.Keys.Equal); } set { SetKey(global::Eto.Forms.Keys.Equal, value);  } }
-        public KeyActionsIo Semicolon { get { return GetKey(global::Eto.Forms.Keys.Semicolon); } set { SetKey(global::Eto.Forms.Keys.Semicolon, value);  } }
-        public KeyActionsIo Quote { get { return GetKey(global::Eto.Forms.Keys.Quote); } set { SetKey(global::Eto.Forms.Keys.Quote, value);  } }
-        public KeyActionsIo Comma { get { return GetKey(global::Eto.Forms.Keys.Comma); } set { SetKey(global::Eto.Forms.Keys.Comma, value);  } }
-        public KeyActionsIo Period { get { return GetKey(global::Eto.Forms.Keys.Period); } set { SetKey(global::Eto.Forms.Keys.Period, value);  } }
-        public KeyActionsIo ForwardSlash { get { return GetKey(global::Eto.Forms.Keys.ForwardSlash); } set { SetKey(global::Eto.Forms.Keys.ForwardSlash, value);  } }
-        public KeyActionsIo RightBracket { get { return GetKey(global::Eto.Forms.Keys.RightBracket); } set { SetKey(global::Eto.Forms.Keys.RightBracket, value);  } }
-        public KeyActionsIo LeftBracket { get { return GetKey(global::Eto.Forms.Keys.LeftBracket); } set { SetKey(global::Eto.Forms.Keys.LeftBracket, value);  } }
-        public KeyActionsIo ContextMenu { get { return GetKey(global::Eto.Forms.Keys.ContextMenu); } set { SetKey(global::Eto.Forms.Keys.ContextMenu, value);  } }
-        public KeyActionsIo KeyMask { get { return GetKey(global::Eto.Forms.Keys.KeyMask); } set { SetKey(global::Eto.Forms.Keys.KeyMask, value);  } }
-    }
-
-    public class KeyStateSetter: KeysSetter
-    {
-        public KeyRouter Router;
-        public KeySeqDesc State = new KeySeqDesc();
-        public KeyStateSetter(KeyRouter router, KeySeqDesc state) { Router = router; State = state; }
-        public KeyStateSetter(KeyRouter router) { Router = router; }
-        public override KeyActionsIo GetKey(global::Eto.Forms.Keys key) { return Router.Get(new KeySeqDesc(State, key)); }
-        public override void SetKey(global::Eto.Forms.Keys key, KeyActionsIo actions) { Router.Set(new KeySeqDesc(State, key), actions); }
-    }
-
-    public class KeyModifierSetter : KeyStateSetter
-    {
-        public KeyModifiers Modifiers;
-
-        public KeyModifierSetter(KeyRouter router, KeySeqDesc state) : base(router, state)
-        {
-            Modifiers = new KeyModifiers();
-        }
-        public KeyModifierSetter(KeyRouter router, KeySeqDesc state, KeyModifiers modifiers) : base(router, state)
-        {
-            Modifiers = new KeyModifiers { Control = modifiers.Control, Shift = modifiers.Shift, Alt = modifiers.Alt };
-        }
-
-        public override KeyActionsIo GetKey(global::Eto.Forms.Keys key) { return Router.Get(new KeySeqDesc(State, Modifiers, key)); }
-        public override void SetKey(global::Eto.Forms.Keys key, KeyActionsIo actions) { Router.Set(new KeySeqDesc(State, Modifiers, key), actions); }
-    }
-
-    public class KeyControlSetter : KeyModifierSetter
-    {
-        public KeyControlSetter(KeyRouter router, KeySeqDesc state) : base(router, state)
-        {
-            Modifiers.Control = true;
-        }
-        public KeyShiftSetter Shift { get { return new KeyShiftSetter(Router, State, Modifiers); } }
-        public KeyModifierSetter Alt{ get{ return new KeyAltSetter(Router, State, Modifiers); } }
-    }
-    public class KeyShiftSetter : KeyModifierSetter
-    {
-        public KeyShiftSetter(KeyRouter router, KeySeqDesc state) : base(router, state)
-        {
-            Modifiers.Shift = true;
-        }
-        public KeyShiftSetter(KeyRouter router, KeySeqDesc state, KeyModifiers modifiers) : base(router, state, modifiers)
-        {
-            Modifiers.Shift = true;
-        }
-        public KeyAltSetter Alt { get{ return new KeyAltSetter(Router, State, Modifiers); } }
-    }
-    public class KeyAltSetter : KeyModifierSetter
-    {
-        public KeyAltSetter(KeyRouter router, KeySeqDesc state) : base(router, state)
-        {
-            Modifiers.Alt = true;
-        }
-        public KeyAltSetter(KeyRouter router, KeySeqDesc state, KeyModifiers modifiers) : base(router, state, modifiers)
-        {
-            Modifiers.Alt = true;
-        }
-    }
-
-    // encapsulates a sequence of actions for a key or chord
-    public class KeyActionsList : List<KeyAction>
-    {
-        public bool IsChordStep
-        {
-            get
-            {
-                return this.Any(action => action == null);
-            }
-        }
-
-        public static bool RunChecks = true;
-
-        public void Check()
-        {
-            if (!RunChecks)
-                return;
-            if (this.IsEmpty())
-                throw new LogicException("Should never have empty KeyActionsList");
-            var c = this.Count(action => action == null);
-            if (c == Count)
-                return;
-            if (c == 0)
-                return;
-            throw new LogicException("Should never have some nulls and some non nulls in a KeyActionsList");
-        }
-    }
-
-    public class KeyActionsIo : KeyNextSetter
-    {
-        public KeyActionsList Actions;
-        public KeyActionsIo(KeyRouter router, KeyActionsList actions) : base(router)
-        {
-            Actions = actions;
-        }
-
-        public KeyActionsIo(KeyRouter router, KeyActionsList actions, KeySeqDesc seq) : base(router, seq)
-        {
-            Actions = actions;
-        }
+			/// <summary>
+			/// Throws KeyNotFoundException if the sequence was never added; the entry is removed
+			/// once its list is empty.
+			/// </summary>
+			public void RemoveKeyAction(KeySeqDesc keyDesc, KeyAction action)
+			{
+				KeyActionsList actions = this[keyDesc];
+				actions.Remove(action);
+				if (actions.IsEmpty())
+					Remove(keyDesc);
+				else
+					actions.Check();
+			}
 
 
-        public static KeyActionsIo operator+ (KeyActionsIo io, KeyAction action)
-        {
-            KeyActionsIo o = new KeyActionsIo(io.Router, new KeyActionsList());
-            o.Actions.AddRange(io.Actions);
-            o.Actions.Add(action);
-            return o;
-        }
-        public static KeyActionsIo operator- (KeyActionsIo io, KeyAction action)
-        {
-            KeyActionsIo o = new KeyActionsIo(io.Router, new KeyActionsList());
-            o.Actions.AddRange(io.Actions);
-            o.Actions.Remove(action);
-            return o;
-        }
-    }
+			/// <summary>
+			/// Returns the first stored sequence that starts with the base, in dictionary order;
+			/// throws if none does.
+			/// </summary>
+			public KeySeqDesc FindChordFromBase(KeySeqDesc kbase)
+			{
+				foreach (KeySeqDesc kdesc in Keys)
+					if (kdesc.StartsWith(kbase))
+						return kdesc;
+				throw new KeyRouterException("Can not find a chord based on [" + kbase + "]");
+			}
+
+			public void Check()
+			{
+				foreach (KeyActionsList actions in Values)
+					actions.Check();
+			}
+
+		}
+		private SequencesDict Sequences = new SequencesDict();
+
+		#region Exceptions
+		public delegate void UnhandledExceptionEventHandler(object sender, UnhandledExceptionEventArgs e);
+
+		public event UnhandledExceptionEventHandler UnhandledException;
+		#endregion
+		
+		#region KeySetter Fluent API
+		public KeyControlSetter Control
+		{
+			get
+			{
+				return new KeyControlSetter(this, new KeySeqDesc());
+			}
+		}
+		public KeyShiftSetter Shift
+		{
+			get
+			{
+				return new KeyShiftSetter(this, new KeySeqDesc());
+			}
+		}
+		public KeyModifierSetter Alt
+		{
+			get
+			{
+				return new KeyAltSetter(this, new KeySeqDesc());
+			}
+		}
+		#endregion
+
+		#region Chords
+		private UITimer ChordTimer = new UITimer();
+		private TimeSpan chordTimeout = TimeSpan.FromSeconds(2.0);
+		private KeySeqDesc ChordSoFar = new KeySeqDesc();
+		#endregion
+		public KeyRouter()
+		{
+			// Keeps the timer interval in step with the default timeout, since the setter below
+			// only runs on assignment.
+			ChordTimer.Interval = ChordTimeout.TotalSeconds;
+			// A chord that is not completed within the timeout is dropped, so the next key starts
+			// a new sequence.
+			ChordTimer.Elapsed += (s,e) => { ChordTimer.Stop(); ChordSoFar.Clear(); };
+		}
+
+		protected void HandleKey(object s, KeyEventArgs e)
+		{
+			// A key of None is never routed.
+			if (e.Key == Keys.None)		// fake keysequence used to indicate a chord
+				return;
+			KeyActionsList actions;
+			KeySeqDesc thisKey;
+			// While a chord is in progress, this key is looked up as the next step after the keys
+			// pressed so far.
+			if (ChordSoFar.IsEmpty())
+				thisKey = new KeySeqDesc(e);
+			else
+				thisKey = new KeySeqDesc(ChordSoFar, e);
+			if (Sequences.TryGetValue(thisKey, out actions))
+			{
+				foreach (KeyAction action in actions)
+				{
+					// A null entry marks this sequence as a chord prefix: the key is kept and
+					// consumed, and no action runs.
+					if (action == null)		// placeholder - means out of sequence but valid so far as chords go
+					{
+						ChordSoFar = new KeySeqDesc(ChordSoFar, e);
+						ChordTimer.Stop();
+						ChordTimer.Start();
+						e.Handled = true;
+						return;
+					}
+					try
+					{
+						action(s, e);
+					}
+					catch (Exception ex)
+					{
+						// With no handler attached, the exception is rethrown and the remaining
+						// actions for this key do not run.
+						if (UnhandledException != null)
+							UnhandledException(this, new UnhandledExceptionEventArgs(ex, false));
+						else
+							throw;
+					}
+					// An action that marks the event handled stops the later actions in the list.
+					if (e.Handled)
+						break;
+				}
+				// Any complete match ends the chord, whether or not an action handled the key.
+				ChordSoFar.Clear();
+				return;
+			}
+			ChordSoFar.Clear();		// This key don't match, so clear any part chord
+		}
+
+		#region IKeyGetSet
+		public TimeSpan ChordTimeout
+		{
+			get { return chordTimeout; }
+			// The timer takes seconds, e.g. a 1.5 s timeout gives an interval of 1.5.
+			set { chordTimeout = value; ChordTimer.Interval = value.TotalSeconds; }
+		}
+		/// <summary>
+		/// Gets [a copy of] the list of actions based on a sequence..
+		/// </summary>
+		/// <returns>A copy of the list of actions.</returns>
+		/// <param name="seq">The sequence.</param>
+		public KeyActionsIo this[KeySeqDesc seq]
+		{
+			get { return Get(seq); }
+			set { Set(seq, value); }
+		}
+
+		override public KeyActionsIo GetKey(Keys key)
+		{
+			return Get(new KeySeqDesc(key));
+		}
+
+		override public void SetKey(Keys key, KeyActionsIo actions)
+		{
+			Set(new KeySeqDesc(key), actions);
+		}
+
+		/// <summary>
+		/// Gets the actions based on a seqence of keydescs..
+		/// </summary>
+		/// <returns>The actions.</returns>
+		/// <param name="seq">The seqence desc.</param>
+		public KeyActionsIo Get(KeySeqDesc seq)
+		{
+			KeyActionsList actions;
+			if (Sequences.TryGetValue(seq, out actions))
+				return new KeyActionsIo(this, actions, seq);
+			return new KeyActionsIo(this, new KeyActionsList(), seq);
+		}
+
+		/// <summary>
+		/// Sets the actions for a sequence
+		/// </summary>
+		/// <param name="seq">Sequence.</param>
+		/// <param name="io">Actions.</param>
+		public void Set(KeySeqDesc seq, KeyActionsIo io)
+		{
+			KeyActionsList oldActions;
+			// Setting a shorter list than the one stored throws, so actions can only be added
+			// through this path.
+			if (Sequences.TryGetValue(seq, out oldActions))
+			{
+				if (oldActions.Count > io.Actions.Count)
+					throw new NotImplementedException("Can not remove actions yet");
+			}
+			else
+				oldActions = null;
+			if (seq.IsChord)
+			{
+				// first, can not overwrite an existing chord if it's going to be used as the base of a longer one
+				if (oldActions != null && oldActions.IsChordStep)
+					throw new KeyRouterException("Can not have [" + seq + "] when [" + Sequences.FindChordFromBase(seq) + "] is a chord");
+				// Walks every shorter base of the chord; any base bound to real actions rather
+				// than a prefix placeholder blocks the chord.
+				KeySeqDesc max_base = seq;
+				while (true)
+				{
+					max_base = max_base.ChordBase;
+					if (max_base.NotEmpty())
+					{
+						KeyActionsList existingActions;
+						if (Sequences.TryGetValue(max_base, out existingActions) && !existingActions.IsChordStep)
+							throw new KeyRouterException("Can not have chord [" + seq + "] when [" + max_base + "] assigned");
+						continue;
+					}
+					break;
+				}
+				// add a placeholder for partial chord
+				max_base = seq;
+				while (true)
+				{
+					max_base = max_base.ChordBase;
+					if (max_base.IsEmpty())
+						break;
+					Sequences.AddKeyAction(max_base, null);
+				}
+				Sequences[seq] = io.Actions;
+			}
+			else if (oldActions != null && oldActions.IsChordStep)
+				throw new KeyRouterException("Can not have [" + seq + "] as this is a prefix of the chord [" + Sequences.FindChordFromBase(seq) + "]");
+			else
+				Sequences[seq] = io.Actions;
+		}
+		#endregion
+
+		#region Testing
+		public static void Test()
+		{
+		}
+		#endregion
+	}
 }
