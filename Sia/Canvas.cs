@@ -2107,11 +2107,11 @@ namespace Sia
 						{
 							if (vi.MidY > vi.Back.MidY)
 							{
-								adj = -5;
+								adj = -StubYSize;
 							}
 							else
 							{
-								adj = 5;
+								adj = StubYSize;
 							}
 						}
 						else
@@ -2119,7 +2119,7 @@ namespace Sia
 							adj = 0;
 						}
 						graphics.DrawLine(LineColor, vi.LineToParentPos,
-							vi.LineToParentPos - new PointF(5, adj));
+							vi.LineToParentPos - new PointF(StubXSize, adj));
 					}
 					else
 					{
@@ -2129,7 +2129,7 @@ namespace Sia
 						{
 							graphics.DrawLine(LineColor, vi.LineToParentPos,
 								vi.LineToParentPos -
-								new PointF(5, (((float) i/(float) (vi.NumParentStubs - 1))*2 - 1)*5));
+								new PointF(StubXSize, (((float) i/(float) (vi.NumParentStubs - 1))*2 - 1)*StubYSize));
 						}
 					}
 				}
@@ -2143,11 +2143,11 @@ namespace Sia
 						{
 							if (vi.MidY > vi.Back.MidY)
 							{
-								adj = -5;
+								adj = -StubYSize;
 							}
 							else
 							{
-								adj = 5;
+								adj = StubYSize;
 							}
 						}
 						else
@@ -2155,7 +2155,7 @@ namespace Sia
 							adj = 0;
 						}
 						graphics.DrawLine(LineColor, vi.LineToChildPos,
-							vi.LineToChildPos + new PointF(5, adj));
+							vi.LineToChildPos + new PointF(StubXSize, adj));
 					}
 					else
 					{
@@ -2163,7 +2163,7 @@ namespace Sia
 						{
 							graphics.DrawLine(LineColor, vi.LineToChildPos,
 								vi.LineToChildPos +
-								new PointF(5, (((float) i/(float) (vi.NumChildStubs - 1))*2 - 1)*5));
+								new PointF(StubXSize, (((float) i/(float) (vi.NumChildStubs - 1))*2 - 1)*StubYSize));
 						}
 					}
 				}

@@ -40,14 +40,14 @@ namespace Sia
 				}
 			}
 		}
-		public PointF LineToParentPos { get { return new PointF(Pos.X - 4, Pos.Y + Size.Height / 2); } }
-		public PointF LineToChildPos { get { return new PointF(Pos.X + Size.Width + 4, Pos.Y + Size.Height / 2); } }
+		public PointF LineToParentPos { get { return new PointF(Pos.X - Canvas.LineGap, Pos.Y + Size.Height / 2); } }
+		public PointF LineToChildPos { get { return new PointF(Pos.X + Size.Width + Canvas.LineGap, Pos.Y + Size.Height / 2); } }
 		public PointF GetForwardLinePos(Side side)
 		{
 			switch (side)
 			{
-				case Side.Descendant: return new PointF(Pos.X + Size.Width + 4, Pos.Y + Size.Height / 2);
-				case Side.Ancestor: return new PointF(Pos.X - 4, Pos.Y + Size.Height / 2);
+				case Side.Descendant: return new PointF(Pos.X + Size.Width + Canvas.LineGap, Pos.Y + Size.Height / 2);
+				case Side.Ancestor: return new PointF(Pos.X - Canvas.LineGap, Pos.Y + Size.Height / 2);
 				case Side.Focus: throw new LogicException("ForwardLinePos() called to Focus");
 				default: throw new LogicException("BackLinePos() Invalid Side");
 			}
@@ -221,7 +221,7 @@ namespace Sia
 			}
 			PointF nearest = new PointF(point1.X + unitVector.X * proportionRaw, point1.Y + unitVector.Y * proportionRaw);
 			PointF diff = new PointF(nearest.X - point.X, nearest.Y - point.Y);
-			if (Math.Sqrt(diff.X * diff.X + diff.Y * diff.Y) < 5)
+			if (Math.Sqrt(diff.X * diff.X + diff.Y * diff.Y) < Canvas.LineSelectDistance)
 			{
 				part = new ViewInfoPart(this, ViewInfoPart.Part.Line, proportionRaw);
 				return true;
