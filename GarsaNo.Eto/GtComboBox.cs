@@ -396,8 +396,7 @@ namespace GarsaNo.Eto
         // Row height is the height of "MM" in the default font; 12 rows at 15.6 give a window
         // height of 187.
         LineHeight = new Font(SystemFont.Default).MeasureString("MM").Height;
-        int Height = (int)(LineHeight * DropDownTextRows + 0.5);
-        this.Height = Height;
+        Height = (int)(LineHeight * DropDownTextRows + 0.5);
         var router = new KeyDownRouter(this);
         router.Escape += (s, e) => { Visible = false; };
 

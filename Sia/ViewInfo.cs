@@ -77,7 +77,7 @@ namespace Sia
 			WrappedContent = "";
 			// The size of "m" is the unit for both limits. For example, an "m" of 10×15 px gives a
 			// cap of 250 px wide and 375 px tall.
-			SizeF fourMsSize = fontForTruncating.MeasureString("m");
+			SizeF mSize = fontForTruncating.MeasureString("m");
 
 			int index = 0;
 			float totalHeight = 0;
@@ -93,7 +93,7 @@ namespace Sia
 					line = node.Content.Substring(index, next - index);
 					SizeF lineSize;
 					if (line == "")
-						lineSize = new SizeF(0, fourMsSize.Height);
+						lineSize = new SizeF(0, mSize.Height);
 					else
 						lineSize = fontForTruncating.MeasureString(line);
 					// Every measured candidate adds its height, including a too-wide line that is
@@ -102,7 +102,7 @@ namespace Sia
 
 					// Over the height cap, the last wrapped line is cut back one character at a
 					// time until it fits with "…" added, and the rest is dropped.
-					if (totalHeight > fourMsSize.Height * MaxMsHeight)
+					if (totalHeight > mSize.Height * MaxMsHeight)
 					{
 						// truncate to last break
 						int lastBreak = WrappedContent.LastIndexOf('\n');
@@ -112,7 +112,7 @@ namespace Sia
 						{
 							lineToBeat = WrappedContent.Substring(lastBreak + 1, last - lastBreak - 1) + "…";
 							lineSize = fontForTruncating.MeasureString(lineToBeat);
-							if (lineSize.Width <= fourMsSize.Width * MaxMsWidth)
+							if (lineSize.Width <= mSize.Width * MaxMsWidth)
 								break;
 							last--;
 						}
@@ -120,7 +120,7 @@ namespace Sia
 						return;
 					}
 
-					if (lineSize.Width > fourMsSize.Width * MaxMsWidth)
+					if (lineSize.Width > mSize.Width * MaxMsWidth)
 					{
 						// need to split into lines
 						int lineBreak = line.LastIndexOfAny(LineBreakChars, line.Length - 1);
@@ -135,7 +135,7 @@ namespace Sia
 								{
 									lineToBeat = line.Substring(0, last);
 									lineSize = fontForTruncating.MeasureString(lineToBeat);
-									if (lineSize.Width <= fourMsSize.Width * MaxMsWidth)
+									if (lineSize.Width <= mSize.Width * MaxMsWidth)
 										break;
 									last--;
 								}
@@ -155,7 +155,7 @@ namespace Sia
 							if (keepChar)
 								lineToBeat2 += line[lineBreak];
 							lineSize = fontForTruncating.MeasureString(lineToBeat2);
-							if (lineSize.Width <= fourMsSize.Width * MaxMsWidth)
+							if (lineSize.Width <= mSize.Width * MaxMsWidth)
 							{
 								if (WrappedContent != "")
 									WrappedContent += "\n";
