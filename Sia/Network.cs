@@ -95,8 +95,8 @@ namespace Sia
         public void ReadSia2(Stream stream)
         {
             // A bare JSON document begins with '{'. Otherwise the stream holds a saved web page.
-            var str = stream.ReadByte();
-            if (str == '{')
+            var firstByte = stream.ReadByte();
+            if (firstByte == '{')
             {
                 stream.Seek(-1, SeekOrigin.Current);
             }
